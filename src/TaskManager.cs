@@ -356,6 +356,7 @@ public class TaskManager
             
             // Store cache AFTER the process is started and we have a PID
             _appOutputCaches[process.Id] = outputCache;
+            launcher.ProcessId = process.Id;
         }
         catch (Exception ex)
         {

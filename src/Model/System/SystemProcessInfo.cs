@@ -1,0 +1,3 @@
+namespace App.Model.System;
+
+public record SystemProcessInfo(int Pid, string Command);
