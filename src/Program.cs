@@ -6,13 +6,16 @@ using System.Text.Json;
 using App.Model.Config;
 using App.Service.System;
 
-var configPath = args.Length > 0 && !args[0].StartsWith("--") ? args[0] : "config.json";
+var hasConfigArg = args.Length > 0 && !args[0].StartsWith("--");
+var configPath = hasConfigArg ? args[0] : "config.json";
 var config = JsonSerializer.Deserialize<ConfigModel>(File.ReadAllText(configPath), JsonSerializerOptions.Web)!;
 
 var taskManager = new TaskManager(new CommandLineService(args), new GroupTrackingService());
 taskManager.SetConfig(config);
 
-var server = WebApplication.CreateBuilder(args).Build();
+// The config path is kept from ASP.NET's command-line configuration, which reads a leading "/" as
+// a switch and would take the next argument (--urls) as its value.
+var server = WebApplication.CreateBuilder(hasConfigArg ? args[1..] : args).Build();
 server.UseWebSockets();
 
 server.Map("/ws", async context =>
