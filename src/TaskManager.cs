@@ -110,7 +110,7 @@ public class TaskManager
 
         try 
         {
-            var psProcess = new Process
+            using var psProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -167,10 +167,11 @@ public class TaskManager
 
         try
         {
-            var searcher = new global::System.Management.ManagementObjectSearcher(
+            using var searcher = new global::System.Management.ManagementObjectSearcher(
                 "SELECT ProcessId, CommandLine FROM Win32_Process");
+            using var results = searcher.Get();
 
-            foreach (global::System.Management.ManagementBaseObject process in searcher.Get())
+            foreach (global::System.Management.ManagementBaseObject process in results)
             {
                 var pid = Convert.ToInt32(process["ProcessId"]);
                 // CommandLine can come back null for processes whose details are not readable, so
@@ -192,6 +193,9 @@ public class TaskManager
     {
         // Lowercased once here so every comparison in IsProcessMatching is case-insensitive
         // without lowering the launcher command per process.
+        // An empty command is a substring of every process line, so it matches none.
+        if (string.IsNullOrWhiteSpace(launcher.Command))
+            return null;
         var launcherCommandLower = launcher.Command.ToLowerInvariant();
 
         foreach (var process in processes)
@@ -509,7 +513,7 @@ public class TaskManager
     {
         // taskkill /T ends the process and all its descendants and /F forces it; the exit code is
         // not checked, and the root is re-checked by the caller.
-        var killProcess = new Process
+        using var killProcess = new Process
         {
             StartInfo = new ProcessStartInfo
             {
@@ -523,20 +527,26 @@ public class TaskManager
         };
 
         killProcess.Start();
-        killProcess.WaitForExit(5000);
+        if (!killProcess.WaitForExit(5000))
+            killProcess.Kill();
     }
 
     /// <summary>
-    /// pkill -P signals only direct children of the PID; the process-group kill runs only if
-    /// starting pkill itself throws, and every path ends with a fixed one-second pause before the
-    /// caller checks the root process.
+    /// The whole tree is killed first and pkill -P then signals any direct children left; the
+    /// process-group kill runs only if either of these throws, and every path ends with a fixed
+    /// one-second pause before the caller checks the root process.
     /// </summary>
     private void KillProcessTreeOnUnix(int pid)
     {
         try
         {
+            // pkill -P reaches only direct children, and once they die their own children are
+            // reparented and out of its reach, so the whole tree is killed first.
+            using var rootProcess = Process.GetProcessById(pid);
+            rootProcess.Kill(entireProcessTree: true);
+
             // Kill child processes by parent PID
-            var pkillProcess = new Process
+            using var pkillProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -550,7 +560,8 @@ public class TaskManager
             };
 
             pkillProcess.Start();
-            pkillProcess.WaitForExit(3000);
+            if (!pkillProcess.WaitForExit(3000))
+                pkillProcess.Kill();
         }
         catch
         {
@@ -558,7 +569,7 @@ public class TaskManager
             try
             {
                 // The negative PID sends SIGTERM to the process group whose ID equals pid.
-                var killProcess = new Process
+                using var killProcess = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -572,7 +583,8 @@ public class TaskManager
                 };
 
                 killProcess.Start();
-                killProcess.WaitForExit(3000);
+                if (!killProcess.WaitForExit(3000))
+                    killProcess.Kill();
             }
             catch
             {
@@ -691,10 +703,20 @@ public class TaskManager
         }
         else
         {
-            // Non-Windows platforms always use /bin/bash -c with the command wrapped in double
-            // quotes.
-            return ("/bin/bash", $"-c \"{command}\"");
+            // Non-Windows platforms always use /bin/bash -c with the command as one quoted
+            // argument.
+            return ("/bin/bash", $"-c {QuoteArgument(command)}");
         }
+    }
+
+    /// <summary>
+    /// Wraps the command in double quotes so the argument parser hands it over unchanged: inner
+    /// quotes are escaped, and backslashes before a quote or the closing quote are doubled.
+    /// </summary>
+    private static string QuoteArgument(string command)
+    {
+        var escaped = Regex.Replace(command, @"(\\*)""", @"$1$1\""");
+        return $"\"{Regex.Replace(escaped, @"(\\+)$", "$1$1")}\"";
     }
 
     /// <summary>
@@ -735,7 +757,7 @@ public class TaskManager
                 // If there are additional arguments, use them; otherwise just use -c
                 var result = parts.Length > 1 
                     ? (shellPath, parts[1].Replace("%cmd", command))
-                    : (shellPath, $"-c \"{command}\"");
+                    : (shellPath, $"-c {QuoteArgument(command)}");
                 Console.WriteLine($"[WIN_CMD] Using custom SHELL_COMMAND: {result.Item1} {result.Item2}");
                 return result;
             }
@@ -754,7 +776,7 @@ public class TaskManager
         if (!string.IsNullOrEmpty(customBashPath) && File.Exists(customBashPath))
         {
             Console.WriteLine($"[WIN_CMD] Using custom BASH_PATH: {customBashPath}");
-            return (customBashPath, $"-c \"{command}\"");
+            return (customBashPath, $"-c {QuoteArgument(command)}");
         }
 
         // Check if bash is available in PATH
@@ -766,7 +788,7 @@ public class TaskManager
         if (bashInPath != null)
         {
             Console.WriteLine($"[WIN_CMD] Using bash from PATH: {bashInPath}");
-            return (bashInPath, $"-c \"{command}\"");
+            return (bashInPath, $"-c {QuoteArgument(command)}");
         }
 
         // Check common Git Bash installation locations
@@ -792,7 +814,7 @@ public class TaskManager
                 if (exists)
                 {
                     Console.WriteLine($"[WIN_CMD] Using Git bash: {gitPath}");
-                    return (gitPath, $"-c \"{command}\"");
+                    return (gitPath, $"-c {QuoteArgument(command)}");
                 }
             }
         }
@@ -805,7 +827,7 @@ public class TaskManager
         if (wslAvailable)
         {
             Console.WriteLine($"[WIN_CMD] Using bash.exe from PATH");
-            return ("bash.exe", $"-c \"{command}\"");
+            return ("bash.exe", $"-c {QuoteArgument(command)}");
         }
 
         // Last resort: try cmd.exe, but warn that it may not work for bash scripts
@@ -918,7 +940,7 @@ public class TaskManager
     {
         try
         {
-            var testProcess = new Process
+            using var testProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -932,9 +954,10 @@ public class TaskManager
             };
 
             testProcess.Start();
-            testProcess.WaitForExit(2000);
-            // where exits with 0 when it finds the name; if it has not exited within 2 seconds,
-            // reading ExitCode throws and the catch reports false.
+            if (!testProcess.WaitForExit(2000))
+                testProcess.Kill();
+            // where exits with 0 when it finds the name; one still running after 2 seconds is
+            // killed, and its ExitCode is then not 0 or throws, so the catch reports false.
             return testProcess.ExitCode == 0;
         }
         catch

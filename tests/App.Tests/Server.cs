@@ -21,7 +21,9 @@ public sealed class Server : IDisposable
               { "name": "echo", "command": "echo out-line; echo err-line >&2" },
               { "name": "sleep", "command": "sleep 290" },
               { "name": "empty", "command": "" },
-              { "name": "proxy", "command": "pwd; echo %PROXY_WORD%", "workingDirectory": "%PROXY_DIR%" } ] },
+              { "name": "proxy", "command": "pwd; echo %PROXY_WORD%", "workingDirectory": "%PROXY_DIR%" },
+              { "name": "quoted", "command": "echo \"a  b\" back\\\\slash" },
+              { "name": "tree", "command": "(sleep 293.3 & wait) & wait" } ] },
             { "name": "match", "launchers": [
               { "name": "full", "command": "sleep 291.7 0.01" },
               { "name": "case", "command": "SLEEP 291.7 0.01" },

@@ -27,6 +27,11 @@ public class ServerTests : IClassFixture<Server>
         Assert.Contains(output.EnumerateArray(), e => Output(e) == "err-line" && Type(e) == "Error");
         Assert.Contains(_server.Get($"/api/processes/{pid}/output").Result.EnumerateArray(), e => Output(e) == "out-line" && Type(e) == "Standard");
         await _server.Stop("t", "echo");
+
+        // The command reaches the shell whole, with its quotes and backslashes
+        var quoted = await _server.Launch("t", "quoted");
+        _server.OutputWith(quoted, "a  b back\\slash");
+        await _server.Stop("t", "quoted");
     }
 
     [Fact]
@@ -81,6 +86,16 @@ public class ServerTests : IClassFixture<Server>
         Assert.Equal(JsonValueKind.Null, launcher.GetProperty("processId").ValueKind);
         Server.Until(() => !File.Exists($"/proc/{pid}/stat") || File.ReadAllText($"/proc/{pid}/stat").Contains(") Z "));
         Assert.DoesNotContain(_server.Get("/api/processes").Result.EnumerateArray(), p => p.GetInt32() == pid);
+
+        // Stopping also ends the children of the shell's children
+        bool TreeSleepRuns() => Directory.GetDirectories("/proc").Any(d =>
+        {
+            try { return File.ReadAllText(d + "/cmdline").Contains("sleep\0293.3"); } catch (IOException) { return false; }
+        });
+        await _server.Launch("t", "tree");
+        Server.Until(TreeSleepRuns);
+        await _server.Stop("t", "tree");
+        Server.Until(() => !TreeSleepRuns());
     }
 
     [Fact]
