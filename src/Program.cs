@@ -26,7 +26,7 @@ server.Map("/ws", async context =>
         return;
     }
 
-    await WebSocketService.HandleClientAsync(await context.WebSockets.AcceptWebSocketAsync());
+    await WebSocketService.HandleClientAsync(await context.WebSockets.AcceptWebSocketAsync(), server.Lifetime.ApplicationStopping);
 });
 
 server.MapGet("/api/apps", () => taskManager.GetRunningApps(config.Apps));

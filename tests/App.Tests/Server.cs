@@ -132,6 +132,15 @@ public sealed class Server : IDisposable
         }
     }
 
+    /// <summary>
+    /// Sends SIGTERM, as Ctrl+C does, and waits until the server has ended; fails after twenty seconds.
+    /// </summary>
+    public void Terminate()
+    {
+        Process.Start("kill", $"-TERM {_process.Id}").WaitForExit();
+        Until(() => _process.HasExited);
+    }
+
     public void Dispose()
     {
         _process.Kill(entireProcessTree: true);

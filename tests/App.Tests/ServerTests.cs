@@ -169,4 +169,13 @@ public class ServerTests : IClassFixture<Server>
         await quiet.Stop("t", "echo");
         await _server.Stop("t", "echo");
     }
+
+    [Fact]
+    public async Task ServerEndsOnSigtermWithAWebSocketClientConnected()
+    {
+        using var stopping = new Server();
+        using var socket = await stopping.Connect();
+
+        stopping.Terminate();
+    }
 }

@@ -13,9 +13,10 @@ public static class WebSocketService
     private static readonly List<WebSocket> _clients = new();
 
     /// <summary>
-    /// Keeps the accepted socket among the clients and reads from it until the client closes.
+    /// Keeps the accepted socket among the clients and reads from it until the client closes or
+    /// the server stops.
     /// </summary>
-    public static async Task HandleClientAsync(WebSocket socket)
+    public static async Task HandleClientAsync(WebSocket socket, CancellationToken stopping)
     {
         lock (_clients)
         {
@@ -27,7 +28,7 @@ public static class WebSocketService
         {
             while (socket.State == WebSocketState.Open)
             {
-                var result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                var result = await socket.ReceiveAsync(buffer, stopping);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     // Removed under the lock first, so no send can overlap the close.
@@ -39,9 +40,9 @@ public static class WebSocketService
                 }
             }
         }
-        catch (WebSocketException)
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
         {
-            // The client went away without a close handshake
+            // The client went away without a close handshake, or the server is stopping
         }
         finally
         {
