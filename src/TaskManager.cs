@@ -191,11 +191,12 @@ public class TaskManager
 
     private SystemProcessInfo? FindMatchingProcess(List<SystemProcessInfo> processes, ConfigAppLauncherModel launcher)
     {
-        // Lowercased once here so every comparison in IsProcessMatching is case-insensitive
-        // without lowering the launcher command per process.
         // An empty command is a substring of every process line, so it matches none.
         if (string.IsNullOrWhiteSpace(launcher.Command))
             return null;
+
+        // Lowercased once here so every comparison in IsProcessMatching is case-insensitive
+        // without lowering the launcher command per process.
         var launcherCommandLower = launcher.Command.ToLowerInvariant();
 
         foreach (var process in processes)
